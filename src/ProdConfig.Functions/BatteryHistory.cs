@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace ProductConfig
+{
+    public class BatteryHistory
+    {
+        public List<BatteryInfo> Batteries { get; set; }
+    }
+}
