@@ -48,7 +48,7 @@ namespace ProdConfig
         [STAThread]
         static void Main(string[] args = null)
         {
-            DebugLog.Init("Software\\" + Common.Set64BitPath() + "MellaDor\\HPSATest",
+            DebugLog.Init("Software\\" + Common.Set64BitPath() + "Velvito-Calmelix\\HPSATest",
                 Common.ProgramDataPath() + "\\MellaDor\\HP Support Framework\\Debug",
                 "ProductConfig", false, false);
 
@@ -61,7 +61,7 @@ namespace ProdConfig
             //Delete RegKey For Device
             DeleteRegKeyForDevice();
 
-            //set the HPSAUUID value under HKLM\Software\MellaDor\System Properties if HPSAUUID value not exist
+            //set the HPSAUUID value under HKLM\Software\Velvito-Calmelix\System Properties if HPSAUUID value not exist
             SetHPSAUUID();
 
             // set the keys for all the printers
@@ -134,22 +134,22 @@ namespace ProdConfig
         {
             try
             {
-                string path = @"Software\" + str64RegPath + @"MellaDor\HPActiveSupport";
+                string path = @"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport";
                 RegistryKey hpasKey = Registry.LocalMachine.OpenSubKey(path, true);
 
                 string productLineCode = Common.GetTwoCodeProuctLineFromRegistry();
 
-                RegistryKey targetingKey = Registry.LocalMachine.OpenSubKey(@"Software\" + str64RegPath + @"MellaDor\HPActiveSupport\HPSF\Targeting", true);
-                RegistryKey hpsaDeviceKey = Registry.LocalMachine.OpenSubKey(@"Software\" + str64RegPath + @"MellaDor\HPActiveSupport\Devices", true);
+                RegistryKey targetingKey = Registry.LocalMachine.OpenSubKey(@"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\HPSF\Targeting", true);
+                RegistryKey hpsaDeviceKey = Registry.LocalMachine.OpenSubKey(@"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\Devices", true);
 
                 if(targetingKey == null)
                 {
-                    targetingKey = Registry.LocalMachine.CreateSubKey(@"Software\" + str64RegPath + @"MellaDor\HPActiveSupport\HPSF\Targeting");
+                    targetingKey = Registry.LocalMachine.CreateSubKey(@"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\HPSF\Targeting");
                 }
 
                 if(hpsaDeviceKey == null)
                 {
-                    hpsaDeviceKey = Registry.LocalMachine.CreateSubKey(@"Software\" + str64RegPath + @"MellaDor\HPActiveSupport\Devices");
+                    hpsaDeviceKey = Registry.LocalMachine.CreateSubKey(@"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\Devices");
                 }
 
                 //Do the Cleanup First: Delete unused keys in Targeting and Devices
@@ -551,7 +551,7 @@ namespace ProdConfig
             string sysID = string.Empty;
             try
             {
-                using (RegistryKey hpsaTestKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + str64RegPath + @"MellaDor\HPSATest"))
+                using (RegistryKey hpsaTestKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + str64RegPath + @"Velvito-Calmelix\HPSATest"))
                 {
                     if (hpsaTestKey != null)
                         sysID = (string)(hpsaTestKey.GetValue("SimulateSysID", ""));
@@ -918,7 +918,7 @@ namespace ProdConfig
             {
                 string LocalUserGuideKeyName = "localUserGuide";
 
-                string subKeyPath = @"Software\" + str64RegPath + @"MellaDor\HPActiveSupport\Devices";
+                string subKeyPath = @"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\Devices";
 
                 RegistryKey upperKey = Registry.LocalMachine.OpenSubKey(subKeyPath, true);
                 if (Common.GetHPSAMajorVersion == 8)
@@ -941,7 +941,7 @@ namespace ProdConfig
                 }
                 else if (Common.GetHPSAMajorVersion < 8) //cleanup
                 {
-                    string hpasPath = @"Software\" + str64RegPath + @"MellaDor\HPActiveSupport";
+                    string hpasPath = @"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport";
                     RegistryKey hpasKey = Registry.LocalMachine.OpenSubKey(hpasPath, true);
 
                     if (hpasKey != null && upperKey != null)
@@ -976,7 +976,7 @@ namespace ProdConfig
             if (File.Exists(viewerPath))
                 return true;
 
-            RegistryKey hpDocInst32Bit = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + str64RegPath + @"MellaDor\HP Documentation");
+            RegistryKey hpDocInst32Bit = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + str64RegPath + @"Velvito-Calmelix\HP Documentation");
             if (hpDocInst32Bit != null)
             {
                 string value = (string)hpDocInst32Bit.GetValue("Open", "");
@@ -1108,7 +1108,7 @@ namespace ProdConfig
         {
             try
             {
-                string systemPropertiesKeyPath = @"Software\" + str64RegPath + @"MellaDor\System Properties";
+                string systemPropertiesKeyPath = @"Software\" + str64RegPath + @"Velvito-Calmelix\System Properties";
 
                 using (RegistryKey systemPropertiesKey = Registry.LocalMachine.OpenSubKey(systemPropertiesKeyPath, true))
                 {
@@ -1153,11 +1153,11 @@ namespace ProdConfig
                 {
                     if (Common.IsHPSA8OrLater)
                     {
-                        deviceKeyName = @"Software\" + str64RegPath + @"MellaDor\HPActiveSupport\Devices";
+                        deviceKeyName = @"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\Devices";
                     }
                     else
                     {
-                        deviceKeyName = @"Software\" + str64RegPath + @"MellaDor\HPWarrantyChecker\";
+                        deviceKeyName = @"Software\" + str64RegPath + @"Velvito-Calmelix\HPWarrantyChecker\";
                     }
 
                     _warranty.UserDevice.DeviceKey = Registry.LocalMachine.OpenSubKey(deviceKeyName, true);
@@ -1231,7 +1231,7 @@ namespace ProdConfig
                 if (!Common.IsHPSA8OrLater) return;
 
                 //Set for HPActiveSupport key
-                using (RegistryKey hpsaDevKey = Registry.LocalMachine.OpenSubKey(@"Software\" + str64RegPath + @"MellaDor\HPActiveSupport\Devices"))
+                using (RegistryKey hpsaDevKey = Registry.LocalMachine.OpenSubKey(@"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\Devices"))
                 {
                     if (hpsaDevKey != null)
                     {
@@ -1318,7 +1318,7 @@ namespace ProdConfig
                 }
 
                 //Set for HKCU key
-                using (RegistryKey hkcuDevKey = Registry.CurrentUser.OpenSubKey(@"Software\MellaDor\HPSF\Devices"))
+                using (RegistryKey hkcuDevKey = Registry.CurrentUser.OpenSubKey(@"Software\Velvito-Calmelix\HPSF\Devices"))
                 {
                     if (hkcuDevKey != null)
                     {
@@ -1446,7 +1446,7 @@ namespace ProdConfig
         {
             try
             {
-                string targetingKeyPath = @"Software\" + str64RegPath + @"MellaDor\HPActiveSupport\HPSF\Targeting";
+                string targetingKeyPath = @"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\HPSF\Targeting";
 
                 using (RegistryKey targetingKey = Registry.LocalMachine.OpenSubKey(targetingKeyPath, true))
                 {
@@ -1750,7 +1750,7 @@ namespace ProdConfig
 
             try
             {
-                string localPrinterKeyPath = @"SOFTWARE\" + str64RegPath + @"MellaDor\HPActiveSupport\Devices";
+                string localPrinterKeyPath = @"SOFTWARE\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\Devices";
 
                 using (RegistryKey localPrinterKey = Registry.LocalMachine.OpenSubKey(localPrinterKeyPath))
                 {
@@ -1787,7 +1787,7 @@ namespace ProdConfig
                     }
                 }
 
-                string remotePrinterKeyPath = @"Software\MellaDor\HPSF\Devices";
+                string remotePrinterKeyPath = @"Software\Velvito-Calmelix\HPSF\Devices";
 
                 using (RegistryKey remotePrinterKey = Registry.CurrentUser.OpenSubKey(remotePrinterKeyPath))
                 {
@@ -2101,7 +2101,7 @@ namespace ProdConfig
                 return false;
 
             //Check whether Product has local deviceInfo with empty Location key or not
-            RegistryKey deviceSubKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + str64RegPath + @"MellaDor\HPActiveSupport\Devices\");
+            RegistryKey deviceSubKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\Devices\");
 
             try
             {
@@ -2251,7 +2251,7 @@ namespace ProdConfig
                     //1.Process Host part in HPActiveSupport key
                     string hpsaDevicesKeyPath;
 
-                    hpsaDevicesKeyPath = @"SOFTWARE\" + str64RegPath + @"MellaDor\HPActiveSupport\Devices\";
+                    hpsaDevicesKeyPath = @"SOFTWARE\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\Devices\";
 
                     using (RegistryKey hpsaDevicesKey = Registry.LocalMachine.OpenSubKey(hpsaDevicesKeyPath))
                     {
@@ -2335,7 +2335,7 @@ namespace ProdConfig
                     }
 
                     //2.Process Remote part in HKCU key
-                    string hkcuDevicesKeyPath = @"Software\MellaDor\HPSF\Devices";
+                    string hkcuDevicesKeyPath = @"Software\Velvito-Calmelix\HPSF\Devices";
 
                     using (RegistryKey hkcuDevicesKey = Registry.CurrentUser.OpenSubKey(hkcuDevicesKeyPath))
                     {
@@ -2473,7 +2473,7 @@ namespace ProdConfig
                     return;
                 }
 
-                string objectStatePath = @"Software\" + str64RegPath + @"MellaDor\HPActiveSupport\HPSF\ObjectState";
+                string objectStatePath = @"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\HPSF\ObjectState";
 
                 using (RegistryKey objectStateKey = Registry.LocalMachine.OpenSubKey(objectStatePath))
                 {
@@ -2562,7 +2562,7 @@ namespace ProdConfig
                         DebugLog.LogDebugMessage("Not set IE10AndHigher key when HPSA version lower than 8 .", DebugLog.IndentType.None);
                     return;
                 }
-                string targetingKeyPath = @"Software\" + str64RegPath + @"MellaDor\HPActiveSupport\HPSF\Targeting";
+                string targetingKeyPath = @"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\HPSF\Targeting";
 
                 using (RegistryKey targetingKey = Registry.LocalMachine.OpenSubKey(targetingKeyPath, true))
                 {
@@ -2595,7 +2595,7 @@ namespace ProdConfig
 
                 int i = 1;
 
-                using (RegistryKey hpasKey = Registry.LocalMachine.OpenSubKey(@"Software\" + str64RegPath + @"MellaDor\HPActiveSupport\Devices", true))
+                using (RegistryKey hpasKey = Registry.LocalMachine.OpenSubKey(@"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\Devices", true))
                 {
                     if (hpasKey == null) return;
 
@@ -2852,7 +2852,7 @@ namespace ProdConfig
                 if (!Common.IsHPSA8OrLater) return;
 
                 //Set for HPActiveSupport key
-                using (RegistryKey hpsaDevKey = Registry.LocalMachine.OpenSubKey(@"Software\" + str64RegPath + @"MellaDor\HPActiveSupport\Devices"))
+                using (RegistryKey hpsaDevKey = Registry.LocalMachine.OpenSubKey(@"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\Devices"))
                 {
                     if (hpsaDevKey != null)
                     {
@@ -2881,7 +2881,7 @@ namespace ProdConfig
                 }
 
                 //Set for HKCU key
-                using (RegistryKey hkcuDevKey = Registry.CurrentUser.OpenSubKey(@"Software\MellaDor\HPSF\Devices"))
+                using (RegistryKey hkcuDevKey = Registry.CurrentUser.OpenSubKey(@"Software\Velvito-Calmelix\HPSF\Devices"))
                 {
                     if (hkcuDevKey != null)
                     {

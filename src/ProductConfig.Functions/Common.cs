@@ -11,7 +11,7 @@ using System.Globalization;
 using System.Web.Script.Serialization;
 using System.Linq;
 using System.Net.NetworkInformation;
-using IXVEVO.SupportFramework.Common.Utilities;
+using HP.SupportFramework.Common.Utilities;
 using System.Xml.Serialization;
 using System.Xml.Schema;
 

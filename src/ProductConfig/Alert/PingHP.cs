@@ -9,8 +9,8 @@ using System.IO;
 using System.Xml;
 using System.Diagnostics;
 using System.Windows.Forms;
-using IXVEVO.SupportFramework.Common.Utilities;
-using IXVEVO.SupportFramework.Common.Security;
+using HP.SupportFramework.Common.Utilities;
+using HP.SupportFramework.Common.Security;
 using System.Reflection;
 using System.Web;
 using Microsoft.Win32;
@@ -652,7 +652,7 @@ namespace ProdConfig
                 string reportCountryCode = string.Empty;
                 if (new Version(Common.GetHPSAVersion) < new Version("8.4.0.0"))
                 {
-                    using (RegistryKey pingKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + str64RegPath + @"\Hewlett-Calmelix\HPActiveSupport\HPSF"))
+                    using (RegistryKey pingKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\HPSF"))
                     {
                         if (pingKey != null)
                         {

@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using Microsoft.Win32;
+using Xunit;
+
+// Mono's registry is machine-wide: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ProductConfig.Tests
+{
+    /// <summary>
+    /// The machine a test prepares for a run of ProductConfig: registry values, a Program Files folder and the files
+    /// the program reads. It removes what the test and the run wrote when the test ends.
+    /// </summary>
+    public abstract class TestMachine : IDisposable
+    {
+        public const string ActiveSupport = @"Software\Velvito-Calmelix\HPActiveSupport";
+        public const string Devices = ActiveSupport + @"\Devices";
+        public const string Targeting = ActiveSupport + @"\HPSF\Targeting";
+        public const string Warranty = ActiveSupport + @"\HPSF\Warranty";
+        public const string SystemProperties = @"Software\Velvito-Calmelix\System Properties";
+        public const string RemoteDevices = @"Software\Velvito-Calmelix\HPSF\Devices";
+
+        private static readonly string[] ProgramKeys = { @"Software\Velvito-Calmelix", @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Schedule\TaskCache\Tree\Product Configurator" };
+        private readonly List<KeyValuePair<RegistryKey, string>> writtenKeys = new List<KeyValuePair<RegistryKey, string>>();
+
+        /// <summary>
+        /// The folder that stands for Program Files (x86) in this test
+        /// </summary>
+        protected readonly string ProgramFiles = Path.Combine(Path.GetTempPath(), "pc-test-" + Guid.NewGuid().ToString("N"));
+
+        protected TestMachine()
+        {
+            Clean();
+            Directory.CreateDirectory(ProgramFiles);
+            Environment.SetEnvironmentVariable("ProgramFiles(x86)", ProgramFiles);
+        }
+
+        public void Dispose()
+        {
+            Clean();
+            foreach (KeyValuePair<RegistryKey, string> key in writtenKeys)
+            {
+                key.Key.DeleteSubKeyTree(key.Value, false);
+            }
+            Directory.Delete(ProgramFiles, true);
+        }
+
+        /// <summary>
+        /// HPActiveSupport of the given HPSA version, with its HPSF ConfigVersion
+        /// </summary>
+        protected void InstallHpsa(string version)
+        {
+            Set(ActiveSupport, "Version", version);
+            Set(ActiveSupport + @"\HPSF", "ConfigVersion", version.Substring(0, 3));
+        }
+
+        protected void Set(string keyPath, string name, object value)
+        {
+            Set(Registry.LocalMachine, keyPath, name, value);
+        }
+
+        protected void Set(RegistryKey hive, string keyPath, string name, object value)
+        {
+            string[] parts = keyPath.Split('\\');
+            writtenKeys.Add(new KeyValuePair<RegistryKey, string>(hive, parts[0].ToUpper() == "SOFTWARE" ? parts[0] + @"\" + parts[1] : parts[0]));
+            using (RegistryKey key = hive.CreateSubKey(keyPath))
+            {
+                key.SetValue(name, value);
+            }
+        }
+
+        protected static string Value(string keyPath, string name)
+        {
+            return Value(Registry.LocalMachine, keyPath, name);
+        }
+
+        protected static string Value(RegistryKey hive, string keyPath, string name)
+        {
+            using (RegistryKey key = hive.OpenSubKey(keyPath))
+            {
+                return key == null ? null : Convert.ToString(key.GetValue(name));
+            }
+        }
+
+        /// <summary>
+        /// Starts ProductConfig the way its task or the assistant does
+        /// </summary>
+        protected static void RunProgram(params string[] args)
+        {
+            Call(typeof(ProdConfig.Program), "Main", new object[] { args });
+        }
+
+        /// <summary>
+        /// Calls a private static method of the program
+        /// </summary>
+        protected static object Call(Type type, string name, params object[] args)
+        {
+            try
+            {
+                return type.GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+            }
+            catch (TargetInvocationException e)
+            {
+                throw e.InnerException;
+            }
+        }
+
+        private static void Clean()
+        {
+            foreach (string keyPath in ProgramKeys)
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(keyPath, false);
+                Registry.CurrentUser.DeleteSubKeyTree(keyPath, false);
+            }
+            string programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            foreach (string entry in Directory.GetFileSystemEntries(Path.GetDirectoryName(programData)))
+            {
+                if (!entry.StartsWith(programData + @"\MellaDor\")) continue;
+                if (Directory.Exists(entry)) Directory.Delete(entry, true); else File.Delete(entry);
+            }
+        }
+    }
+}
