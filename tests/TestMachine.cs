@@ -22,6 +22,7 @@ namespace ProductConfig.Tests
         public const string Warranty = ActiveSupport + @"\HPSF\Warranty";
         public const string SystemProperties = @"Software\Velvito-Calmelix\System Properties";
         public const string RemoteDevices = @"Software\Velvito-Calmelix\HPSF\Devices";
+        public const string UserSid = "S-1-5-21-1004336348-1177238915-682003330-1001";
 
         private static readonly string[] ProgramKeys = { @"Software\Velvito-Calmelix", @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Schedule\TaskCache\Tree\Product Configurator" };
         private readonly List<KeyValuePair<RegistryKey, string>> writtenKeys = new List<KeyValuePair<RegistryKey, string>>();
@@ -41,6 +42,7 @@ namespace ProductConfig.Tests
         public void Dispose()
         {
             Clean();
+            Environment.SetEnvironmentVariable("WMI_REPOSITORY", null);
             foreach (KeyValuePair<RegistryKey, string> key in writtenKeys)
             {
                 key.Key.DeleteSubKeyTree(key.Value, false);
@@ -49,12 +51,44 @@ namespace ProductConfig.Tests
         }
 
         /// <summary>
-        /// HPActiveSupport of the given HPSA version, with its HPSF ConfigVersion
+        /// HPActiveSupport of the given HPSA version, with its HPSF ConfigVersion and Devices key
         /// </summary>
         protected void InstallHpsa(string version)
         {
+            Set(Devices, null, null);
             Set(ActiveSupport, "Version", version);
             Set(ActiveSupport + @"\HPSF", "ConfigVersion", version.Substring(0, 3));
+        }
+
+        /// <summary>
+        /// A computer of the given maker in the WMI stand-in's repository, with its logged-on user, SKU, baseboard and
+        /// Windows 10, and an HPSF.exe owned by that user, whose country (a GeoID) is set under HKEY_USERS
+        /// </summary>
+        protected void UseComputer(string manufacturer, string sku, string nation)
+        {
+            UseWmi("<Instance Class='Win32_ComputerSystem'><Property Name='Manufacturer'>" + manufacturer + "</Property>" +
+                "<Property Name='UserName'>PC\\alice</Property><Property Name='Model'>Velvito-Calmelix ProBook 450</Property></Instance>" +
+                "<Instance Class='MS_SystemInformation'><Property Name='SystemSKU'>" + sku + "</Property></Instance>" +
+                "<Instance Class='Win32_BaseBoard'><Property Name='Product'>8079</Property></Instance>" +
+                "<Instance Class='Win32_OperatingSystem'><Property Name='Version'>10.0.19045</Property></Instance>" +
+                "<Instance Class='Win32_Process'><Property Name='Name'>HPSF.exe</Property><Property Name='ProcessId' Type='UInt32'>4242</Property>" +
+                "<Method Name='GetOwnerSid'><Out>" + UserSid + "</Out></Method></Instance>");
+            Set(Registry.Users, UserSid + @"\Control Panel\International\Geo", "Nation", nation);
+        }
+
+        protected void UseWmi(string instances)
+        {
+            string repositoryPath = Path.Combine(ProgramFiles, "wmi.xml");
+            File.WriteAllText(repositoryPath, "<Repository>" + instances + "</Repository>");
+            Environment.SetEnvironmentVariable("WMI_REPOSITORY", repositoryPath);
+        }
+
+        /// <summary>
+        /// a date offset from today, in the warranty record's form
+        /// </summary>
+        protected static string Day(int daysFromToday)
+        {
+            return DateTime.Today.AddDays(daysFromToday).ToString("yyyyMMdd");
         }
 
         protected void Set(string keyPath, string name, object value)
@@ -68,7 +102,7 @@ namespace ProductConfig.Tests
             writtenKeys.Add(new KeyValuePair<RegistryKey, string>(hive, parts[0].ToUpper() == "SOFTWARE" ? parts[0] + @"\" + parts[1] : parts[0]));
             using (RegistryKey key = hive.CreateSubKey(keyPath))
             {
-                key.SetValue(name, value);
+                if (name != null) key.SetValue(name, value);
             }
         }
 
@@ -81,7 +115,8 @@ namespace ProductConfig.Tests
         {
             using (RegistryKey key = hive.OpenSubKey(keyPath))
             {
-                return key == null ? null : Convert.ToString(key.GetValue(name));
+                object value = key == null ? null : key.GetValue(name);
+                return value == null ? null : Convert.ToString(value);
             }
         }
 
