@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Microsoft.Win32;
@@ -36,13 +37,14 @@ namespace ProductConfig.Tests
         {
             Clean();
             Directory.CreateDirectory(ProgramFiles);
-            Environment.SetEnvironmentVariable("ProgramFiles(x86)", ProgramFiles);
+            Environment.SetEnvironmentVariable("ProgramFiles(x86)", ProgramFiles + Path.DirectorySeparatorChar);
         }
 
         public void Dispose()
         {
             Clean();
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", null);
+            Environment.SetEnvironmentVariable("POWER_SUPPLY_PATH", null);
             foreach (KeyValuePair<RegistryKey, string> key in writtenKeys)
             {
                 key.Key.DeleteSubKeyTree(key.Value, false);
@@ -126,6 +128,20 @@ namespace ProductConfig.Tests
         protected static void RunProgram(params string[] args)
         {
             Call(typeof(ProdConfig.Program), "Main", new object[] { args });
+        }
+
+        /// <summary>
+        /// Starts ProductConfig.exe in a process of its own, as its scheduled task does
+        /// </summary>
+        protected static void StartProgram(string arguments)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProductConfig.exe") + "\" " + arguments);
+            start.UseShellExecute = false;
+            using (Process run = Process.Start(start))
+            {
+                run.WaitForExit();
+                Assert.Equal(0, run.ExitCode);
+            }
         }
 
         /// <summary>

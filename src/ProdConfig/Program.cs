@@ -2792,7 +2792,7 @@ namespace ProdConfig
 
                     foreach (var item in batterycapacity)
                     {
-                        if (item.Key.Substring(0, 6) != "NoData")
+                        if (!item.Key.StartsWith("NoData"))
                         {
                             BatteryInfo addnew = CreatNewBattery(item);
 
