@@ -24,7 +24,7 @@ namespace ProductConfig.Tests
 
             // the battery utility where an HPSA 8 install has it
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Interop.hputilsLib.dll"),
-                Environment.GetEnvironmentVariable("ProgramFiles(x86)") + @"\HP\Shared\Net4.5\Interop.hputilsLib.dll");
+                ProgramFilesPath(@"\HP\Shared\Net4.5\Interop.hputilsLib.dll"));
         }
 
         [Fact]

@@ -75,7 +75,7 @@ namespace ProductConfig.Tests
                 "<Instance Class='Win32_OperatingSystem'><Property Name='Version'>10.0.19045</Property></Instance>" +
                 "<Instance Class='Win32_Process'><Property Name='Name'>HPSF.exe</Property><Property Name='ProcessId' Type='UInt32'>4242</Property>" +
                 "<Method Name='GetOwnerSid'><Out>" + UserSid + "</Out></Method></Instance>");
-            Set(Registry.Users, UserSid + @"\Control Panel\International\Geo", "Nation", nation);
+            if (nation != null) Set(Registry.Users, UserSid + @"\Control Panel\International\Geo", "Nation", nation);
         }
 
         protected void UseWmi(string instances)
@@ -100,12 +100,42 @@ namespace ProductConfig.Tests
 
         protected void Set(RegistryKey hive, string keyPath, string name, object value)
         {
-            string[] parts = keyPath.Split('\\');
-            writtenKeys.Add(new KeyValuePair<RegistryKey, string>(hive, parts[0].ToUpper() == "SOFTWARE" ? parts[0] + @"\" + parts[1] : parts[0]));
+            string path = null;
+            foreach (string part in keyPath.Split('\\'))
+            {
+                path = path == null ? part : path + @"\" + part;
+                using (RegistryKey existing = hive.OpenSubKey(path))
+                {
+                    if (existing != null) continue;
+                }
+                writtenKeys.Add(new KeyValuePair<RegistryKey, string>(hive, path));
+                break;
+            }
+
             using (RegistryKey key = hive.CreateSubKey(keyPath))
             {
                 if (name != null) key.SetValue(name, value);
             }
+        }
+
+        /// <summary>
+        /// The Windows path the program builds below Program Files (x86), one file name in this test's folder
+        /// </summary>
+        protected static string ProgramFilesPath(string windowsPath)
+        {
+            return Environment.GetEnvironmentVariable("ProgramFiles(x86)") + windowsPath;
+        }
+
+        /// <summary>
+        /// Writes a file under the Windows path the program builds below CommonApplicationData: File.Exists looks for
+        /// that one file name, while XmlDocument.Load reads the path its URI makes of it, with the backslashes as folders
+        /// </summary>
+        protected static void WriteProgramData(string windowsPath, string text)
+        {
+            string path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + windowsPath;
+            File.WriteAllText(path, text);
+            Directory.CreateDirectory(Path.GetDirectoryName(path.Replace('\\', '/')));
+            File.WriteAllText(path.Replace('\\', '/'), text);
         }
 
         protected static string Value(string keyPath, string name)
@@ -167,9 +197,13 @@ namespace ProductConfig.Tests
                 Registry.CurrentUser.DeleteSubKeyTree(keyPath, false);
             }
             string programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            foreach (string folder in new[] { "MellaDor", "Hewlett-Calmelix" })
+            {
+                if (Directory.Exists(Path.Combine(programData, folder))) Directory.Delete(Path.Combine(programData, folder), true);
+            }
             foreach (string entry in Directory.GetFileSystemEntries(Path.GetDirectoryName(programData)))
             {
-                if (!entry.StartsWith(programData + @"\MellaDor\")) continue;
+                if (!entry.StartsWith(programData + @"\")) continue;
                 if (Directory.Exists(entry)) Directory.Delete(entry, true); else File.Delete(entry);
             }
         }
