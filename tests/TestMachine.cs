@@ -161,7 +161,8 @@ namespace ProductConfig.Tests
         }
 
         /// <summary>
-        /// Starts ProductConfig.exe in a process of its own, as its scheduled task does
+        /// Starts ProductConfig.exe in a process of its own, as its scheduled task does: GetBatteryCapacity reads the
+        /// battery utility's results as those of the main thread, which a test's thread is not
         /// </summary>
         protected static void StartProgram(string arguments)
         {
