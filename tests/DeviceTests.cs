@@ -14,29 +14,20 @@ namespace ProductConfig.Tests
             UseComputer("Velvito-Calmelix", "N5Y05UA#ABA", "244");
         }
 
-        private void Record(string serialNumber, string msgCodes, int wsd, int wed, int? oed, int eos)
-        {
-            Set(Warranty + @"\" + serialNumber, "MsgCodes", msgCodes);
-            Set(Warranty + @"\" + serialNumber, "WSD", Day(wsd));
-            Set(Warranty + @"\" + serialNumber, "WED", Day(wed));
-            if (oed.HasValue) Set(Warranty + @"\" + serialNumber, "OED", Day(oed.Value));
-            Set(Warranty + @"\" + serialNumber, "EOS", Day(eos));
-        }
-
         [Fact]
         public void DevicesGetWarrantyKeysFromTheirRecords()
         {
             Set(Devices + @"\CN1", "NickName", "Office laptop");
             Set(Devices + @"\CN1", "ProductType", "2");
             Set(Devices + @"\CN1", "ProductLineCode", "5U");
-            Record("CN1", "", -200, 365, null, 1825);
+            WarrantyRecord(Warranty + @"\CN1", "", -200, 365, null, null, 1825);
             Set(Registry.CurrentUser, RemoteDevices + @"\RM1", "NickName", "Home printer");
             Set(Registry.CurrentUser, RemoteDevices + @"\RM1", "ProductType", "1");
             Set(Registry.CurrentUser, RemoteDevices + @"\RM1", "UseFullSerial", "True");
             Set(Registry.CurrentUser, RemoteDevices + @"\RM1", "FullSerialNumber", "RM1FULL");
-            Record("RM1FULL", "", -395, -30, -30, 1825);
+            WarrantyRecord(Warranty + @"\RM1FULL", "", -395, -30, null, -30, 1825);
             Set(Registry.CurrentUser, RemoteDevices + @"\RM2", "ProductType", "3");
-            Record("RM2", "", -200, 365, null, 1825);
+            WarrantyRecord(Warranty + @"\RM2", "", -200, 365, null, null, 1825);
 
             RunProgram("/noreport");
 
@@ -67,7 +58,7 @@ namespace ProductConfig.Tests
         public void RetailerWarrantyFromTheRecordsMessageCodes(string msgCodes, string retailerWarranty)
         {
             Set(Devices + @"\CN1", "ProductType", "2");
-            Record("CN1", msgCodes, -200, 365, null, 1825);
+            WarrantyRecord(Warranty + @"\CN1", msgCodes, -200, 365, null, null, 1825);
 
             RunProgram("/noreport");
 

@@ -10,9 +10,7 @@ namespace ProductConfig.Tests
         {
             InstallHpsa("8.5.0.0");
             Set(ActiveSupport, "ProductType", "Notebook");
-            Set(Warranty, "WSD", Day(-200));
-            Set(Warranty, "WED", Day(365));
-            Set(Warranty, "EOS", Day(1825));
+            WarrantyRecord(Warranty, "", -200, 365, null, null, 1825);
         }
 
         [Fact]

@@ -93,6 +93,20 @@ namespace ProductConfig.Tests
             return DateTime.Today.AddDays(daysFromToday).ToString("yyyyMMdd");
         }
 
+        /// <summary>
+        /// A warranty record at recordKey (Warranty, or its subkey for a device), its dates given in days from today
+        /// and left out where null
+        /// </summary>
+        protected void WarrantyRecord(string recordKey, string msgCodes, int? wsd, int? wed, int? ced, int? oed, int? eos)
+        {
+            Set(recordKey, "MsgCodes", msgCodes);
+            if (wsd.HasValue) Set(recordKey, "WSD", Day(wsd.Value));
+            if (wed.HasValue) Set(recordKey, "WED", Day(wed.Value));
+            if (ced.HasValue) Set(recordKey, "CED", Day(ced.Value));
+            if (oed.HasValue) Set(recordKey, "OED", Day(oed.Value));
+            if (eos.HasValue) Set(recordKey, "EOS", Day(eos.Value));
+        }
+
         protected void Set(string keyPath, string name, object value)
         {
             Set(Registry.LocalMachine, keyPath, name, value);

@@ -8,16 +8,6 @@ namespace ProductConfig.Tests
     /// </summary>
     public class WarrantyRuleTests : TestMachine
     {
-        private void Record(string msgCodes, int? wsd, int? wed, int? ced, int? oed, int? eos)
-        {
-            Set(Warranty, "MsgCodes", msgCodes);
-            if (wsd.HasValue) Set(Warranty, "WSD", Day(wsd.Value));
-            if (wed.HasValue) Set(Warranty, "WED", Day(wed.Value));
-            if (ced.HasValue) Set(Warranty, "CED", Day(ced.Value));
-            if (oed.HasValue) Set(Warranty, "OED", Day(oed.Value));
-            if (eos.HasValue) Set(Warranty, "EOS", Day(eos.Value));
-        }
-
         private static bool HostMeets(string condition)
         {
             return (bool)Call(typeof(Program), condition, new object[] { null });
@@ -31,7 +21,7 @@ namespace ProductConfig.Tests
         [InlineData("", null, null, false)]
         public void WarrantyNoCarepaq(string msgCodes, int? wed, int? ced, bool expected)
         {
-            Record(msgCodes, -300, wed, ced, null, 1825);
+            WarrantyRecord(Warranty, msgCodes, -300, wed, ced, null, 1825);
 
             Assert.Equal(expected, HostMeets("IsConditionMeetForIWKey"));
         }
@@ -46,7 +36,7 @@ namespace ProductConfig.Tests
         [InlineData(false, "453", -30, 1825, false)]
         public void ExtendWarrantyPw(bool isAPJ, string msgCodes, int oed, int eos, bool expected)
         {
-            Record(msgCodes, -800, oed, null, oed, eos);
+            WarrantyRecord(Warranty, msgCodes, -800, oed, null, oed, eos);
 
             Assert.Equal(expected, (bool)Call(typeof(Program), "IsConditionMeetForPwKey", isAPJ, null));
         }
@@ -57,7 +47,7 @@ namespace ProductConfig.Tests
         [InlineData(-10, 10, false)]
         public void AfterEOS(int eos, int oed, bool expected)
         {
-            Record("", -1500, oed, null, oed, eos);
+            WarrantyRecord(Warranty, "", -1500, oed, null, oed, eos);
 
             Assert.Equal(expected, HostMeets("IsConditionMeetForEOLKey"));
         }
@@ -70,7 +60,7 @@ namespace ProductConfig.Tests
         [InlineData(-400, -10, -1, false)]
         public void DeviceUnderWarranty(int wsd, int wed, int? ced, bool expected)
         {
-            Record("", wsd, wed, ced, null, null);
+            WarrantyRecord(Warranty, "", wsd, wed, ced, null, null);
 
             Assert.Equal(expected, HostMeets("IsDeviceUnderWarranty"));
         }
@@ -81,7 +71,7 @@ namespace ProductConfig.Tests
         [InlineData(-100, null, false)]
         public void DeviceAfter90days(int wsd, int? wed, bool expected)
         {
-            Record("", wsd, wed, null, null, null);
+            WarrantyRecord(Warranty, "", wsd, wed, null, null, null);
 
             Assert.Equal(expected, HostMeets("IsDeviceAfter90days"));
         }
@@ -93,7 +83,7 @@ namespace ProductConfig.Tests
         [InlineData(-800, null, false)]
         public void BeforeEOS(int wed, int? eos, bool expected)
         {
-            Record("", wed - 365, wed, null, null, eos);
+            WarrantyRecord(Warranty, "", wed - 365, wed, null, null, eos);
 
             Assert.Equal(expected, HostMeets("IsBeforeEOS"));
         }
