@@ -127,6 +127,7 @@ namespace ProductConfig.Tests
                 string log = File.ReadAllText(DebugLogPath);
                 Assert.Contains("============Begin ", log);
                 Assert.Contains("Calling Close dynamically in ServiceInterface", log);
+                Assert.DoesNotContain("Exception in DynamicInvoke.Invoke HP.SupportFramework.ServiceManager.Interfaces.ServiceInterface", log);
                 Assert.EndsWith("=================== End Session ===================" + Environment.NewLine, log);
             }
         }
