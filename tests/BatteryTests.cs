@@ -50,5 +50,16 @@ namespace ProductConfig.Tests
             Assert.Equal("50", capacity.C);
             Assert.Equal("50", Value(Devices, "Bc1"));
         }
+
+        [Fact]
+        public void NotebookBatteryOfMoreThan32767mWhIsChecked()
+        {
+            File.Delete(Path.Combine(battery, "charge_full_design"));
+            File.WriteAllText(Path.Combine(battery, "energy_full_design"), "56000000\n");
+            File.WriteAllText(Path.Combine(battery, "energy_full"), "48000000\n");
+            StartProgram("/noreport");
+
+            Assert.Equal("85", Value(Devices, "Bc1"));
+        }
     }
 }

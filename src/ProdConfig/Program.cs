@@ -2682,7 +2682,7 @@ namespace ProdConfig
                             string lastfullchargecapacity = doc.GetElementsByTagName("LastFullChargeCapacity")[0].InnerText;
                             string ctlabel = doc.GetElementsByTagName("CTLabel")[0].InnerText;
 
-                            int percent = Convert.ToInt16(lastfullchargecapacity) * 100 / Convert.ToInt16(designCapacity);
+                            int percent = Convert.ToInt32(lastfullchargecapacity) * 100 / Convert.ToInt32(designCapacity);
                             DebugLog.LogDebugMessage("Battery" + (i + 1) + " : " + percent.ToString() + "%", DebugLog.IndentType.None);
 
                             getCapacity.Add(ctlabel, percent.ToString());

@@ -36,9 +36,9 @@ namespace hputilsLib
             }
             else if (long.TryParse(Read(battery, "energy_full_design"), out design) && long.TryParse(Read(battery, "energy_full"), out lastFull))
             {
-                // µWh, reported in 10 mWh so that both stay within an Int16
-                design /= 10000;
-                lastFull /= 10000;
+                // µWh, reported in mWh
+                design /= 1000;
+                lastFull /= 1000;
             }
             else
             {
