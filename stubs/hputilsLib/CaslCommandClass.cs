@@ -28,22 +28,14 @@ namespace hputilsLib
 
             string battery = batteries[index];
             long design, lastFull;
-            if (long.TryParse(Read(battery, "charge_full_design"), out design) && long.TryParse(Read(battery, "charge_full"), out lastFull))
-            {
-                // µAh, reported in mAh
-                design /= 1000;
-                lastFull /= 1000;
-            }
-            else if (long.TryParse(Read(battery, "energy_full_design"), out design) && long.TryParse(Read(battery, "energy_full"), out lastFull))
-            {
-                // µWh, reported in mWh
-                design /= 1000;
-                lastFull /= 1000;
-            }
-            else
+            if (!(long.TryParse(Read(battery, "charge_full_design"), out design) && long.TryParse(Read(battery, "charge_full"), out lastFull)) &&
+                !(long.TryParse(Read(battery, "energy_full_design"), out design) && long.TryParse(Read(battery, "energy_full"), out lastFull)))
             {
                 return;
             }
+            // µAh or µWh, reported in mAh or mWh
+            design /= 1000;
+            lastFull /= 1000;
 
             result = "<?xml version=\"1.0\" encoding=\"utf-8\"?><BatteryInfo><DesignCapacity>" + design + "</DesignCapacity><LastFullChargeCapacity>" + lastFull +
                 "</LastFullChargeCapacity><CTLabel>" + SecurityElement.Escape(Read(battery, "serial_number")) + "</CTLabel></BatteryInfo>";
