@@ -2661,7 +2661,7 @@ namespace ProdConfig
                         XmlDocument doc = new XmlDocument();
                         try
                         {
-                            object data = ((object[])DynamicInvoke.LastParameterSet[(Object)1])[2];
+                            object data = ((object[])DynamicInvoke.LastParameterSet[1])[2];
                             if (!(data.ToString().StartsWith("<?xml")))
                             {
                                 DebugLog.LogDebugMessage("Error: Battery " + (i + 1) + " no data.", DebugLog.IndentType.None);

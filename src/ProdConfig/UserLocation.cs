@@ -56,7 +56,7 @@ namespace ProdConfig
                 foreach (ManagementObject mo in worker.Get())
                 {
                     String[] args = new String[1];
-                    mo.InvokeMethod("GetOwnerSid", (object[])args);
+                    mo.InvokeMethod("GetOwnerSid", args);
                     SID = args[0];
                     return SID;
                 }

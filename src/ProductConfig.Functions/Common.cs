@@ -638,7 +638,7 @@ namespace ProductConfig
                 foreach (ManagementObject mo in worker.Get())
                 {
                     String[] args = new String[1];
-                    mo.InvokeMethod("GetOwnerSid", (object[])args);
+                    mo.InvokeMethod("GetOwnerSid", args);
                     SID = args[0];
                     return SID;
                 }
