@@ -53,7 +53,7 @@ namespace ProdConfig
                 "ProductConfig", false, false);
 
             if (DebugLog.IsDebug)
-                DebugLog.LogDebugMessage("============Begin " + Application.ProductName + " v" + Application.ProductVersion.ToString() + "============", DebugLog.IndentType.None);
+                DebugLog.LogDebugMessage("============Begin " + Application.ProductName + " v" + Application.ProductVersion + "============", DebugLog.IndentType.None);
 
             // create task to call ProductConfig
             CreateTaskToCallProductConfig();
@@ -109,8 +109,8 @@ namespace ProdConfig
             // closing the event threads if open
             if (!isChannelClosed)
             {
-                string assemblyName = ("HP.SupportFramework.ServiceManager");
-                string typeName = ("HP.SupportFramework.ServiceManager.Interfaces.ServiceInterface");
+                string assemblyName = "HP.SupportFramework.ServiceManager";
+                string typeName = "HP.SupportFramework.ServiceManager.Interfaces.ServiceInterface";
 
                 object obj = DynamicInvoke.Invoke(assemblyName,typeName,"Instance",null,null,true,false);
 
@@ -275,9 +275,7 @@ namespace ProdConfig
                                 }
                                 break;
                             case "CountryId":
-                                string country = countryCode;
-
-                                if (skuNode.SelectSingleNode("Id[.='" + country + "']") != null)
+                                if (skuNode.SelectSingleNode("Id[.='" + countryCode + "']") != null)
                                 {
                                     targetingKey.SetValue(keyName, keyValue);
                                 }
@@ -2609,7 +2607,7 @@ namespace ProdConfig
                         if (!item.Key.StartsWith("NoData"))
                         {
                             hpasKey.SetValue("Bc" + i, item.Value);
-                            hpasKey.SetValue("Bc" + i + "Date", DateTime.Now.ToString("yyyyMMdd", new CultureInfo("en-US")).ToString());
+                            hpasKey.SetValue("Bc" + i + "Date", DateTime.Now.ToString("yyyyMMdd", new CultureInfo("en-US")));
                         }
                         i++;
                     }
