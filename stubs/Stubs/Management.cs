@@ -96,7 +96,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection
+    public class ManagementObjectCollection : IDisposable
     {
         private readonly List<ManagementObject> objects;
 
@@ -113,6 +113,13 @@ namespace System.Management
         public ManagementObjectEnumerator GetEnumerator()
         {
             return new ManagementObjectEnumerator(objects);
+        }
+
+        /// <summary>
+        /// The instances are read into memory: nothing to release
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         /// <summary>
@@ -161,7 +168,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         protected readonly Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -181,6 +188,13 @@ namespace System.Management
         public PropertyDataCollection Properties
         {
             get { return new PropertyDataCollection(this); }
+        }
+
+        /// <summary>
+        /// The values are held in memory: nothing to release
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 
