@@ -1,4 +1,5 @@
 using System;
+using Microsoft.Win32;
 using ProdConfig;
 using Xunit;
 
@@ -28,6 +29,7 @@ namespace ProductConfig.Tests
             Assert.Equal("True", Value(Targeting, "WarrantyNoCarepaq"));
             Assert.Equal("True", Value(Devices, "WarrantyNoCarepaq"));
             Assert.Null(Value(Targeting, "ExtendWarrantyPw"));
+            Assert.Null(Registry.LocalMachine.OpenSubKey(ActiveSupport + @"\HPHC"));
         }
 
         [Fact]

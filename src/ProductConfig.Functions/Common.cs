@@ -76,8 +76,11 @@ namespace ProductConfig
                 try
                 {
                     // Get the Installation path from the HPActiveSupport registry key.
-                    return ((string)Registry.LocalMachine.OpenSubKey(@"Software\" + ProductConfig.Common.Set64BitPath() + 
-                        @"Velvito-Calmelix\HPActiveSupport").GetValue("Path", appPath));
+                    using (RegistryKey hpasKey = Registry.LocalMachine.OpenSubKey(@"Software\" + ProductConfig.Common.Set64BitPath() + 
+                        @"Velvito-Calmelix\HPActiveSupport"))
+                    {
+                        return ((string)hpasKey.GetValue("Path", appPath));
+                    }
                 }
                 catch
                 {
@@ -103,8 +106,12 @@ namespace ProductConfig
                     // Get language code from registry
                     try
                     {
-                        string hpsaLanguageCode = Registry.LocalMachine.CreateSubKey(@"Software\" + ProductConfig.Common.Set64BitPath() + 
-                            @"Velvito-Calmelix\HPActiveSupport\HPHC").GetValue("Lang", "").ToString();
+                        string hpsaLanguageCode;
+                        using (RegistryKey hphcKey = Registry.LocalMachine.OpenSubKey(@"Software\" + ProductConfig.Common.Set64BitPath() + 
+                            @"Velvito-Calmelix\HPActiveSupport\HPHC"))
+                        {
+                            hpsaLanguageCode = hphcKey.GetValue("Lang", "").ToString();
+                        }
 
                         // Check if hpsaLanguageCode is with right format else get it from 
                         // .Net runtime.
@@ -135,8 +142,12 @@ namespace ProductConfig
             {
                 try
                 {
-                    string languageCode = (string)Registry.LocalMachine.OpenSubKey(@"Software\" + ProductConfig.Common.Set64BitPath() + 
-                        @"Velvito-Calmelix\HPActiveSupport\HPHC").GetValue("test_lang", "False");
+                    string languageCode;
+                    using (RegistryKey hphcKey = Registry.LocalMachine.OpenSubKey(@"Software\" + ProductConfig.Common.Set64BitPath() + 
+                        @"Velvito-Calmelix\HPActiveSupport\HPHC"))
+                    {
+                        languageCode = (string)hphcKey.GetValue("test_lang", "False");
+                    }
 
                     // Check if languageCode is with right format.
                     Regex regEx = new Regex("[a-zA-Z0-9]{2}-[a-zA-Z0-9]{2}");
@@ -393,13 +404,15 @@ namespace ProductConfig
             if (ProductConfig.Common.IsHPMachine == false) return "";
             try
             {
-                RegistryKey Actsup = Registry.LocalMachine.OpenSubKey(@"Software\" + ProductConfig.Common.Set64BitPath() + @"Velvito-Calmelix\HPActiveSupport");
-                if (Actsup != null)
+                using (RegistryKey Actsup = Registry.LocalMachine.OpenSubKey(@"Software\" + ProductConfig.Common.Set64BitPath() + @"Velvito-Calmelix\HPActiveSupport"))
                 {
-                    string ProductLine = (string)Actsup.GetValue("ProductLine", "");
-                    if (!string.IsNullOrEmpty(ProductLine) && ProductLine.Length > 1)
+                    if (Actsup != null)
                     {
-                        return ProductLine.Substring(ProductLine.Length - 2, 2);
+                        string ProductLine = (string)Actsup.GetValue("ProductLine", "");
+                        if (!string.IsNullOrEmpty(ProductLine) && ProductLine.Length > 1)
+                        {
+                            return ProductLine.Substring(ProductLine.Length - 2, 2);
+                        }
                     }
                 }
             }
@@ -468,9 +481,12 @@ namespace ProductConfig
             {
                 try
                 {
-                    RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\" + ProductConfig.Common.Set64BitPath() + 
-                        @"Velvito-Calmelix\HPActiveSupport\HPSF");
-                    string configVersion = (string)key.GetValue("ConfigVersion", "0.0");
+                    string configVersion;
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\" + ProductConfig.Common.Set64BitPath() + 
+                        @"Velvito-Calmelix\HPActiveSupport\HPSF"))
+                    {
+                        configVersion = (string)key.GetValue("ConfigVersion", "0.0");
+                    }
 
                     int majorVersion = Convert.ToInt32(configVersion.Split('.')[0]);
                     if (majorVersion >= 8)
@@ -566,11 +582,13 @@ namespace ProductConfig
                 {
 
                     //Get the WMI search
-                    ManagementObjectSearcher productDetails = new ManagementObjectSearcher("root\\wmi", "Select * from MS_SystemInformation");
-
-                    foreach (ManagementObject manObj in productDetails.Get())
+                    using (ManagementObjectSearcher productDetails = new ManagementObjectSearcher("root\\wmi", "Select * from MS_SystemInformation"))
+                    using (ManagementObjectCollection productCollection = productDetails.Get())
                     {
-                        productNumber = manObj["SystemSKU"].ToString();
+                        foreach (ManagementObject manObj in productCollection)
+                        {
+                            productNumber = manObj["SystemSKU"].ToString();
+                        }
                     }
                 }
             }
@@ -591,12 +609,13 @@ namespace ProductConfig
             {
                 string username = "";
                 ObjectQuery oQuery = new ObjectQuery("SELECT * FROM Win32_ComputerSystem");
-                ManagementObjectSearcher mObjSearch = new ManagementObjectSearcher(oQuery);
-                ManagementObjectCollection mObjCollection = mObjSearch.Get();
-
-                foreach (ManagementObject mObj in mObjCollection)
+                using (ManagementObjectSearcher mObjSearch = new ManagementObjectSearcher(oQuery))
+                using (ManagementObjectCollection mObjCollection = mObjSearch.Get())
                 {
-                    username = mObj["UserName"].ToString();//this will return like Domain\UserName.
+                    foreach (ManagementObject mObj in mObjCollection)
+                    {
+                        username = mObj["UserName"].ToString();//this will return like Domain\UserName.
+                    }
                 }
 
                 return username.Substring(username.LastIndexOf('\\') + 1);
@@ -632,15 +651,18 @@ namespace ProductConfig
             try
             {
                 ObjectQuery oquery = new ObjectQuery("Select * from Win32_Process Where Name = 'HPSF.exe'");
-                ManagementObjectSearcher worker = new ManagementObjectSearcher(oquery);
-                //return SID if HPSF.exe process not found.
-                if (worker.Get().Count == 0) return SID;
-                foreach (ManagementObject mo in worker.Get())
+                using (ManagementObjectSearcher worker = new ManagementObjectSearcher(oquery))
+                using (ManagementObjectCollection processes = worker.Get())
                 {
-                    String[] args = new String[1];
-                    mo.InvokeMethod("GetOwnerSid", args);
-                    SID = args[0];
-                    return SID;
+                    //return SID if HPSF.exe process not found.
+                    if (processes.Count == 0) return SID;
+                    foreach (ManagementObject mo in processes)
+                    {
+                        String[] args = new String[1];
+                        mo.InvokeMethod("GetOwnerSid", args);
+                        SID = args[0];
+                        return SID;
+                    }
                 }
             }
             catch
