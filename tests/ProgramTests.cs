@@ -71,11 +71,14 @@ namespace ProductConfig.Tests
             }
         }
 
-        [Fact]
-        public void Hpsa7RemovesTheDevicesKey()
+        [Theory]
+        [InlineData(null)]
+        [InlineData(@"\PRN1")]
+        public void Hpsa7RemovesTheDevicesKey(string device)
         {
             InstallHpsa("7.0.0.0");
             UseComputer("Velvito-Calmelix", "N5Y05UA#ABA", "244");
+            if (device != null) Set(Devices + device, "ProductNumber", "F5S44B");
 
             RunProgram("/noreport");
 

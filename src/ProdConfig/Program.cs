@@ -132,15 +132,18 @@ namespace ProdConfig
 
         public static bool ApplyRegistryChanges()
         {
+            RegistryKey hpasKey = null;
+            RegistryKey targetingKey = null;
+            RegistryKey hpsaDeviceKey = null;
             try
             {
                 string path = @"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport";
-                RegistryKey hpasKey = Registry.LocalMachine.OpenSubKey(path, true);
+                hpasKey = Registry.LocalMachine.OpenSubKey(path, true);
 
                 string productLineCode = Common.GetTwoCodeProuctLineFromRegistry();
 
-                RegistryKey targetingKey = Registry.LocalMachine.OpenSubKey(@"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\HPSF\Targeting", true);
-                RegistryKey hpsaDeviceKey = Registry.LocalMachine.OpenSubKey(@"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\Devices", true);
+                targetingKey = Registry.LocalMachine.OpenSubKey(@"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\HPSF\Targeting", true);
+                hpsaDeviceKey = Registry.LocalMachine.OpenSubKey(@"Software\" + str64RegPath + @"Velvito-Calmelix\HPActiveSupport\Devices", true);
 
                 if(targetingKey == null)
                 {
@@ -475,18 +478,21 @@ namespace ProdConfig
                 //set the 'NoAV' when Product Configurator is ran by HPSA
                 SetNoAVKey(targetingKey);
 
-
-                //close all the regkeys
-                if (targetingKey != null) targetingKey.Close();
-
-                if (hpsaDeviceKey != null) hpsaDeviceKey.Close();
-
             }
             catch (Exception e)
             {
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("An Error occurred in DTOCustom.ApplyRegistryChanges: " + e.Message, DebugLog.IndentType.None);
                 return false;
+            }
+            finally
+            {
+                //close all the regkeys
+                if (targetingKey != null) targetingKey.Close();
+
+                if (hpsaDeviceKey != null) hpsaDeviceKey.Close();
+
+                if (hpasKey != null) hpasKey.Close();
             }
             return true;
         }
@@ -557,11 +563,16 @@ namespace ProdConfig
 
                 if (string.IsNullOrEmpty(sysID))
                 {
-                    ManagementObjectSearcher searcher2 = new ManagementObjectSearcher("root\\cimv2", "Select * from Win32_BaseBoard");
-
-                    foreach (ManagementObject queryObj2 in searcher2.Get())
+                    using (ManagementObjectSearcher searcher2 = new ManagementObjectSearcher("root\\cimv2", "Select * from Win32_BaseBoard"))
+                    using (ManagementObjectCollection baseBoards = searcher2.Get())
                     {
-                        sysID = queryObj2["Product"].ToString();
+                        foreach (ManagementObject queryObj2 in baseBoards)
+                        {
+                            using (queryObj2)
+                            {
+                                sysID = queryObj2["Product"].ToString();
+                            }
+                        }
                     }
                 }
             }
@@ -873,6 +884,7 @@ namespace ProdConfig
             if (eservice3OnX86 != null)
             {
                 result = true;
+                eservice3OnX86.Close();
             }
             else
             {
@@ -881,6 +893,7 @@ namespace ProdConfig
                 if (eservice3OnX64 != null)
                 {
                     result = true;
+                    eservice3OnX64.Close();
                 }
                 else
                 {
@@ -889,6 +902,7 @@ namespace ProdConfig
                     if (coocare4OnX86 != null)
                     {
                         result = true;
+                        coocare4OnX86.Close();
                     }
                     else
                     {
@@ -897,6 +911,7 @@ namespace ProdConfig
                         if (coocare4OnX64 != null)
                         {
                             result = true;
+                            coocare4OnX64.Close();
                         }
                     }
                 }
@@ -944,7 +959,7 @@ namespace ProdConfig
 
                     if (hpasKey != null && upperKey != null)
                     {
-                        hpasKey.DeleteSubKey(@"Devices");
+                        hpasKey.DeleteSubKeyTree(@"Devices");
                     }
                 }
             }
@@ -2229,6 +2244,8 @@ namespace ProdConfig
                     }
                 }
             }
+
+            if (deviceSubKey != null) deviceSubKey.Close();
 
             return needUpdateLocation;
         }

@@ -28,12 +28,13 @@ namespace ProdConfig
 
                 regSubPath = SID + "\\Control Panel\\International\\Geo";
                 userfriendlyvalue = "Nation";
-                RegistryKey rky = Registry.Users.OpenSubKey(regSubPath, true);
-                if (rky == null)
-                    return "NULL";
+                using (RegistryKey rky = Registry.Users.OpenSubKey(regSubPath))
+                {
+                    if (rky == null)
+                        return "NULL";
 
-                location = rky.GetValue(userfriendlyvalue).ToString();
-                rky.Close();
+                    location = rky.GetValue(userfriendlyvalue).ToString();
+                }
                 return (GetLocationCode(location));
             }
             catch
@@ -49,16 +50,18 @@ namespace ProdConfig
             try
             {
                 ObjectQuery oquery = new ObjectQuery("Select * from Win32_Process Where Name = 'HPSF.exe'");
-                ManagementObjectSearcher worker = new ManagementObjectSearcher(oquery);
-                //return SID if HPSF.exe process not found.
-
-                if (worker.Get().Count == 0) return SID;
-                foreach (ManagementObject mo in worker.Get())
+                using (ManagementObjectSearcher worker = new ManagementObjectSearcher(oquery))
+                using (ManagementObjectCollection processes = worker.Get())
                 {
-                    String[] args = new String[1];
-                    mo.InvokeMethod("GetOwnerSid", args);
-                    SID = args[0];
-                    return SID;
+                    //return SID if HPSF.exe process not found.
+                    if (processes.Count == 0) return SID;
+                    foreach (ManagementObject mo in processes)
+                    {
+                        String[] args = new String[1];
+                        mo.InvokeMethod("GetOwnerSid", args);
+                        SID = args[0];
+                        return SID;
+                    }
                 }
             }
             catch
@@ -74,11 +77,13 @@ namespace ProdConfig
             {
                 string username = "";
                 ObjectQuery oQuery = new ObjectQuery("SELECT * FROM Win32_ComputerSystem");
-                ManagementObjectSearcher mObjSearch = new ManagementObjectSearcher(oQuery);
-                ManagementObjectCollection mObjCollection = mObjSearch.Get();
-                foreach (ManagementObject mObj in mObjCollection)
+                using (ManagementObjectSearcher mObjSearch = new ManagementObjectSearcher(oQuery))
+                using (ManagementObjectCollection mObjCollection = mObjSearch.Get())
                 {
-                    username = mObj["UserName"].ToString();//this will return like Domain\UserName.
+                    foreach (ManagementObject mObj in mObjCollection)
+                    {
+                        username = mObj["UserName"].ToString();//this will return like Domain\UserName.
+                    }
                 }
                 return username.Substring(username.LastIndexOf('\\') + 1);
             }
