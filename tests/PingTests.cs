@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Win32;
@@ -43,6 +45,31 @@ namespace ProductConfig.Tests
             Assert.Equal("1", Value(device, "UUIDSource"));
         }
 
+        [Fact]
+        public void AssistantsStartSavesTheReportSessionWithoutAnHphcKey()
+        {
+            InstallHpsa("8.5.0.0");
+            Set(Targeting, null, null);
+            string updater = Path.Combine(ProgramFiles, "HPSSFUpdater");
+            File.Copy("/bin/sleep", updater);
+
+            // the assistant's updater running is what lets the report go
+            using (Process running = Process.Start(updater, "60"))
+            {
+                try
+                {
+                    RunProgram();
+                }
+                finally
+                {
+                    running.Kill();
+                }
+            }
+
+            Guid sessionId;
+            Assert.True(Guid.TryParse(Value(Targeting, "SessionId"), out sessionId));
+        }
+
         [Theory]
         [InlineData("2020-01-15", "2021-03-20", 1, 2, 5)]
         [InlineData("2021-03-20", "2020-01-15", 1, 2, 5)]
@@ -62,6 +89,7 @@ namespace ProductConfig.Tests
         [InlineData("ABABABAB-ABAB-ABAB-ABAB-ABABABABAB0B", false)]
         [InlineData("6F961234-5678-90AB-B42D-00C04FC964FF", false)]
         [InlineData("6F9619FF-8B86-D011-B42D-FEDCBA098765", false)]
+        [InlineData("6F9619FF-8B86-D011-B427-890ABCDEF1FF", false)]
         [InlineData("6F9619FF-0000-0000-0000-00C04FC964FF", false)]
         [InlineData("", false)]
         public void MachineUuidValidity(string uuid, bool valid)

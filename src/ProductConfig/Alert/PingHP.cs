@@ -62,8 +62,11 @@ namespace ProdConfig
                     fileName = "ScanDtl.html";
                 }
 
-                RegistryKey rkHPHC = Registry.LocalMachine.OpenSubKey(@"Software\" + str64RegPath + "Velvito-Calmelix\\HPActiveSupport\\HPHC");
-                string expandStatus = (string)rkHPHC.GetValue("Install", "");
+                string expandStatus = "";
+                using (RegistryKey rkHPHC = Registry.LocalMachine.OpenSubKey(@"Software\" + str64RegPath + "Velvito-Calmelix\\HPActiveSupport\\HPHC"))
+                {
+                    if (rkHPHC != null) expandStatus = (string)rkHPHC.GetValue("Install", "");
+                }
                 if (expandStatus != "0")
                 {
                     string sessionId = Guid.NewGuid().ToString().ToUpper();
@@ -740,9 +743,9 @@ namespace ProdConfig
 
                 //"winbod" Windows Born on date via Win Version
                 string osWinBod = "";
-                Version osVersion = new Version(osver);
+                Version osVersion;
                 Version osWin = new Version("3.0");
-                if (osVersion.CompareTo(osWin) < 0)
+                if (!Version.TryParse(osver, out osVersion) || osVersion.CompareTo(osWin) < 0)
                 {
                     osWinBod = "";
                 }
@@ -865,18 +868,20 @@ namespace ProdConfig
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(HKLMSubKeyName);
-                if (rk == null)
-                    return "";
-                string value = (string)rk.GetValue(valueName);
-                if (!string.IsNullOrEmpty(value))
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(HKLMSubKeyName))
                 {
-                    if (isHPSADateStr) //HPSA uses YYYYMMDD, we are using MM/DD/YYYY
+                    if (rk == null)
+                        return "";
+                    string value = (string)rk.GetValue(valueName);
+                    if (!string.IsNullOrEmpty(value))
                     {
-                        return paramName + "=" + value.Substring(4, 2) + "/" + value.Substring(6, 2) + "/" + value.Substring(0, 4);
-                    }
-                    return paramName + "=" + value;
+                        if (isHPSADateStr) //HPSA uses YYYYMMDD, we are using MM/DD/YYYY
+                        {
+                            return paramName + "=" + value.Substring(4, 2) + "/" + value.Substring(6, 2) + "/" + value.Substring(0, 4);
+                        }
+                        return paramName + "=" + value;
 
+                    }
                 }
             }
             catch (Exception ex)
@@ -1872,7 +1877,7 @@ namespace ProdConfig
                 return false;
             int number = 10;
 
-            for (int i = 0; i < uuidGridMember.Length - number; i++)
+            for (int i = 0; i <= uuidGridMember.Length - number; i++)
             {
                 if (uuid.Contains(uuidGridMember.Substring(i, number)))
                     return false;
